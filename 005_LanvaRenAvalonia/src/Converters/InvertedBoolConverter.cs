@@ -1,0 +1,32 @@
+using System.Globalization;
+using Avalonia.Data.Converters;
+
+namespace LanvaRen.Avalonia.Converters;
+
+/// <summary>
+/// Negates a bool for one-way bindings.
+/// </summary>
+public class InvertedBoolConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        bool boolValue;
+
+        if (value is bool b)
+        {
+            boolValue = b;
+        }
+        else
+        {
+            // Null or a non-bool value throws rather than falling back.
+            throw new ArgumentOutOfRangeException();
+        }
+
+        return !boolValue;
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException();
+    }
+}
