@@ -1,6 +1,7 @@
 using System.Linq;
 using HidSharp;
 using Alvonix.Devices.Commands;
+using Avalonia.Media;
 using Serilog;
 
 namespace Alvonix.Devices;
