@@ -36,16 +36,16 @@ public partial class StateSignal : ObservableObject
             { TapiState.Idle, new StateSignal(TapiState.Idle, Color.FromRgb(0, 255, 0), Models.SignalBehaviourMode.Special) },
             { TapiState.Ringing, new StateSignal(TapiState.Ringing, Color.FromRgb(0, 0, 255), Models.SignalBehaviourMode.Special) },
             {
-                TapiState.InOffering,
-                new StateSignal(TapiState.InOffering, Color.FromRgb(255, 160, 0), Models.SignalBehaviourMode.Special)
+                TapiState.Incoming,
+                new StateSignal(TapiState.Incoming, Color.FromRgb(255, 160, 0), Models.SignalBehaviourMode.Special)
             },
             {
-                TapiState.InManuallyAnswered,
-                new StateSignal(TapiState.InManuallyAnswered, Color.FromRgb(255, 0, 0), Models.SignalBehaviourMode.Special)
+                TapiState.InACall,
+                new StateSignal(TapiState.InACall, Color.FromRgb(255, 0, 0), Models.SignalBehaviourMode.Special)
             },
             {
-                TapiState.InAutomaticallyAnswered,
-                new StateSignal(TapiState.InAutomaticallyAnswered, Color.FromRgb(0, 255, 255), Models.SignalBehaviourMode.Special)
+                TapiState.Missed,
+                new StateSignal(TapiState.Missed, Color.FromRgb(0, 255, 255), Models.SignalBehaviourMode.Special)
             }
         };
 

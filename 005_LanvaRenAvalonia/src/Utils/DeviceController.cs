@@ -173,13 +173,13 @@ public class DeviceController
                     _shortSpecialTimer.Change(TimeSpan.Zero, TimeSpan.FromSeconds(0.8));
                     break;
                 case TapiState.Idle:
-                case TapiState.InOffering:
-                case TapiState.InManuallyAnswered:
+                case TapiState.Incoming:
+                case TapiState.InACall:
                     // 0.8 s fade, 0.2 s pause and 0.8 s back take 1.8 s, which fits inside the 2 s
                     // tick.
                     _longSpecialTimer.Change(TimeSpan.Zero, TimeSpan.FromSeconds(2));
                     break;
-                case TapiState.InAutomaticallyAnswered:
+                case TapiState.Missed:
                     _blipSpecialTimer.Change(TimeSpan.Zero, TimeSpan.FromSeconds(4));
                     break;
             }
