@@ -34,7 +34,8 @@ public class ApplicationConfigTests : IDisposable
             new ConfigStateSignal { State = TapiState.Ringing, Color = "#ff0000ff", SignalBehaviourMode = "flashing" },
             new ConfigStateSignal { State = TapiState.InACall, Color = "#ffff0000", SignalBehaviourMode = "solid" }
         ];
-        WaitForSave(first, "[[StateSignals]]");
+        first.RequestSave();
+        Wait.Until(() => File.Exists(ConfigPath) && File.ReadAllText(ConfigPath).Contains("[[StateSignals]]"));
         Assert.Equal(2, File.ReadAllText(ConfigPath).Split("[[StateSignals]]").Length - 1);
 
         var doc = new ApplicationConfig(_dir).ConfigDocument;
@@ -72,17 +73,9 @@ public class ApplicationConfigTests : IDisposable
         }
         Assert.False(File.Exists(ConfigPath));
 
-        Thread.Sleep(1500);
-        Assert.Contains("StartMinimized = true", File.ReadAllText(ConfigPath));
+        Wait.Until(() => File.Exists(ConfigPath) && File.ReadAllText(ConfigPath).Contains("StartMinimized = true"));
         File.Delete(ConfigPath);
         Thread.Sleep(1500);
         Assert.False(File.Exists(ConfigPath));
-    }
-
-    private void WaitForSave(ApplicationConfig config, string expected)
-    {
-        config.RequestSave();
-        for (var i = 0; i < 50 && !(File.Exists(ConfigPath) && File.ReadAllText(ConfigPath).Contains(expected)); i++)
-            Thread.Sleep(100);
     }
 }

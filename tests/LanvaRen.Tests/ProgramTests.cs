@@ -9,13 +9,14 @@ namespace LanvaRen.Tests;
 
 /// <summary>
 /// The program's services as AddCommonServices joins them and App starts them: the light and
-/// analytics listeners first, then TAPI on two stand-in lines.
+/// analytics listeners first, then TAPI on two stand-in lines, with a device folder of its own.
 /// </summary>
 public sealed class ProgramServices : IDisposable
 {
     public ProgramServices()
     {
         Stub = new TapiStub("Desk;Softphone");
+        Hid = new HidStub();
         var collection = new ServiceCollection();
         collection.AddCommonServices();
         Services = collection.BuildServiceProvider();
@@ -25,16 +26,18 @@ public sealed class ProgramServices : IDisposable
     }
 
     public TapiStub Stub { get; }
+    public HidStub Hid { get; }
     public ServiceProvider Services { get; }
 
     public void Dispose()
     {
         Services.GetRequiredService<TapiClient>().Stop();
         Stub.Dispose();
+        Hid.Dispose();
     }
 }
 
-[Collection("TAPI stand-in")]
+[Collection("Stand-ins")]
 public class ProgramTests(ProgramServices program) : IClassFixture<ProgramServices>
 {
     private static readonly string ConfigPath = Path.Join(AppContext.BaseDirectory, "config.toml");
@@ -69,11 +72,11 @@ public class ProgramTests(ProgramServices program) : IClassFixture<ProgramServic
         Assert.Equal(["Desk", "Softphone"], Get<MonitoredLinesPageViewModel>().OpenLines.Select(l => l.Name.TrimEnd('\0')));
 
         program.Stub.Send("newcall 40", "state 40 OFFERING");
-        WaitFor(() => vm.TapiState == TapiState.Incoming);
+        Wait.Until(() => vm.TapiState == TapiState.Incoming);
         program.Stub.Send("state 40 CONNECTED");
-        WaitFor(() => vm.TapiState == TapiState.InACall);
+        Wait.Until(() => vm.TapiState == TapiState.InACall);
         program.Stub.Send("state 40 IDLE");
-        WaitFor(() => vm.TapiState == TapiState.Idle);
+        Wait.Until(() => vm.TapiState == TapiState.Idle);
     }
 
     [Fact]
@@ -85,7 +88,7 @@ public class ProgramTests(ProgramServices program) : IClassFixture<ProgramServic
         vm.CloseToTray = !vm.CloseToTray;
         vm.StartMinimized = !vm.StartMinimized;
 
-        WaitFor(() => ConfigHas($"MinimizeToTray = {Toml(vm.MinimizeToTray)}") &&
+        Wait.Until(() => ConfigHas($"MinimizeToTray = {Toml(vm.MinimizeToTray)}") &&
                       ConfigHas($"CloseToTray = {Toml(vm.CloseToTray)}") &&
                       ConfigHas($"StartMinimized = {Toml(vm.StartMinimized)}"));
     }
@@ -116,17 +119,26 @@ public class ProgramTests(ProgramServices program) : IClassFixture<ProgramServic
         signal.Color = color;
         signal.SignalBehaviourMode = mode;
 
-        WaitFor(() => ConfigHas($"State = \"Ringing\"\nColor = \"{color}\"\nSignalBehaviourMode = \"{mode.Value}\""));
+        Wait.Until(() => ConfigHas($"State = \"Ringing\"\nColor = \"{color}\"\nSignalBehaviourMode = \"{mode.Value}\""));
+    }
+
+    [Fact]
+    public void StateChangeSendsThatStatesSolidColourToTheLights()
+    {
+        var signal = Get<StatusSignalsPageViewModel>().Signals.Single(s => s.State == TapiState.Incoming);
+        signal.SignalBehaviourMode = SignalBehaviourMode.Solid;
+        signal.Color = Color.Parse("#123456");
+        program.Hid.Plug("light");
+        Wait.Until(() => Get<DevicesPageViewModel>().HasDevice);
+
+        program.Stub.Send("newcall 41", "state 41 OFFERING");
+
+        Wait.Until(() => program.Hid.Reports("light").Contains("0001FF123456000000"));
+        program.Stub.Send("state 41 IDLE");
+        Wait.Until(() => Get<MainWindowViewModel>().TapiState == TapiState.Idle);
     }
 
     private static string Toml(bool value) => value ? "true" : "false";
 
     private static bool ConfigHas(string text) => File.Exists(ConfigPath) && File.ReadAllText(ConfigPath).Contains(text);
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 60 && !condition(); i++)
-            Thread.Sleep(100);
-        Assert.True(condition());
-    }
 }

@@ -2,7 +2,7 @@ using Alvonix.Telephony;
 
 namespace LanvaRen.Tests;
 
-[Collection("TAPI stand-in")]
+[Collection("Stand-ins")]
 public class TapiClientTests
 {
     [Fact]

@@ -4,7 +4,7 @@ namespace LanvaRen.Tests;
 
 /// <summary>
 /// Points the TAPI stand-in at the given lines and at a fresh events file, through native setenv,
-/// which is what the stand-in reads. Tests that start a TapiClient share one collection, so the
+/// which is what the stand-in reads. Tests that use the stand-ins share one collection, so the
 /// variables of one test never reach another's client.
 /// </summary>
 public sealed class TapiStub : IDisposable
@@ -30,5 +30,5 @@ public sealed class TapiStub : IDisposable
     private static extern int SetEnv(string name, string value, int overwrite);
 }
 
-[CollectionDefinition("TAPI stand-in", DisableParallelization = true)]
-public class TapiStubCollection;
+[CollectionDefinition("Stand-ins", DisableParallelization = true)]
+public class StandInCollection;
