@@ -16,8 +16,6 @@ public partial class App : Application
 {
     private static readonly ILogger Log = Serilog.Log.ForContext("Tag", nameof(App));
 
-    private IServiceProvider _services = null!;
-
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -32,22 +30,22 @@ public partial class App : Application
     {
         var collection = new ServiceCollection();
         collection.AddCommonServices();
-        _services = collection.BuildServiceProvider();
+        var services = collection.BuildServiceProvider();
 
-        _services.GetRequiredService<DeviceController>();
-        _services.GetRequiredService<AnalyticsEventService>();
+        services.GetRequiredService<DeviceController>();
+        services.GetRequiredService<AnalyticsEventService>();
 
-        var tapiClient = _services.GetRequiredService<TapiClient>();
+        var tapiClient = services.GetRequiredService<TapiClient>();
         if (!tapiClient.Start())
             Log.Warning("TAPI could not be started; no lines are monitored");
 
-        _services.GetRequiredService<AnalyticsClient>().Send(AnalyticsEvents.RootRoute, AnalyticsEvents.ApplicationStarted);
+        services.GetRequiredService<AnalyticsClient>().Send(AnalyticsEvents.RootRoute, AnalyticsEvents.ApplicationStarted);
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = new MainWindow(_services)
+            desktop.MainWindow = new MainWindow(services)
             {
-                DataContext = _services.GetRequiredService<MainWindowViewModel>()
+                DataContext = services.GetRequiredService<MainWindowViewModel>()
             };
             desktop.Exit += (_, _) => tapiClient.Stop();
         }
