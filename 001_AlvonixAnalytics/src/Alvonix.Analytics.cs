@@ -424,10 +424,12 @@ namespace Alvonix.Analytics
         {
             try
             {
-                var searcher = new ManagementObjectSearcher($"select {wmiProperty} from {wmiClass}");
+                using var searcher = new ManagementObjectSearcher($"select {wmiProperty} from {wmiClass}");
+                using var results = searcher.Get();
                 var identifiers = new List<string>();
-                foreach (var managementObject in searcher.Get())
+                foreach (var managementObject in results)
                 {
+                    using var _ = managementObject;
                     var value = managementObject[wmiProperty]?.ToString();
                     if (value != null)
                     {

@@ -63,7 +63,7 @@ namespace Alvonix.Telephony
             LE_REINIT = 0x80000052,
             LE_NOMEM = 0x80000044,
             LE_INVALPARAM = 0x80000032,
-            LE_BADDEVICEID = 0x00000002,
+            LE_BADDEVICEID = 0x80000002,
             LE_NODRIVER = 0x80000043,
             LE_INCOMPATIBLEAPIVERSION = 0x8000000C,
             LE_INVALAPPHANDLE = 0x80000014,
@@ -73,7 +73,7 @@ namespace Alvonix.Telephony
             LE_NODEVICE = 0x80000042,
             LE_INCOMPATIBLEEXTVERSION = 0x8000000D,
             LE_STRUCTURETOOSMALL = 0x8000004D,
-            LE_LINEERR_ALLOCATED = 0x00000001,
+            LE_LINEERR_ALLOCATED = 0x80000001,
             LE_LINEMAPPERFAILED = 0x80000040,
             LE_INVALMEDIAMODE = 0x8000002F,
             LE_INVALPRIVSELECT = 0x80000036,
@@ -394,6 +394,10 @@ namespace Alvonix.Telephony
             UInt32 mediaModes,
             out LINECALLPARAMS lineParams);
 
+        [LibraryImport("tapi32.dll", EntryPoint = "lineShutdown")]
+        [return: MarshalAs(UnmanagedType.U4)]
+        private static partial UInt32 LineShutdown(IntPtr hLineApp);
+
         /// <summary>
         /// Registers the callback with TAPI and reports how many line devices exist, with device
         /// IDs running from 0 to deviceNumber - 1. The callback delegate must stay reachable for as
@@ -406,7 +410,8 @@ namespace Alvonix.Telephony
             LINEINITIALIZEEXPARAMS initExParams = new()
             {
                 dwTotalSize = (uint)Marshal.SizeOf<LINEINITIALIZEEXPARAMS>(),
-                dwOptions = 0,
+                // LINEINITIALIZEEXOPTION_USEHIDDENWINDOW, the mechanism that delivers events to the callback.
+                dwOptions = 1,
                 hCompletionPort = IntPtr.Zero,
                 dwCompletionKey = 0
             };
@@ -425,6 +430,14 @@ namespace Alvonix.Telephony
                 ref initExParams);
 
             return (LINEERR)result;
+        }
+
+        /// <summary>
+        /// Ends the TAPI session, which closes its open lines; no callback follows.
+        /// </summary>
+        public static LINEERR Shutdown(IntPtr hLineApp)
+        {
+            return (LINEERR)LineShutdown(hLineApp);
         }
 
         /// <summary>
@@ -449,7 +462,8 @@ namespace Alvonix.Telephony
 
         /// <summary>
         /// Reads the capabilities of one device into unmanaged memory, starting with 1024 bytes.
-        /// While TAPI answers LE_STRUCTURETOOSMALL, it repeats with the neededSize TAPI wrote back.
+        /// While TAPI answers LE_STRUCTURETOOSMALL, or LE_OK with a neededSize above the buffer size,
+        /// it repeats with the neededSize TAPI wrote back.
         /// On LE_OK, rawCapabilities holds the first usedSize bytes, including the variable-length
         /// part the struct does not cover; otherwise it stays empty.
         /// </summary>
@@ -490,7 +504,8 @@ namespace Alvonix.Telephony
                 // Freed on every pass, including retries, so each pass allocates afresh at the new
                 // size.
                 Marshal.FreeHGlobal(capsMemoryBlock);
-            } while (result == LINEERR.LE_STRUCTURETOOSMALL);
+            } while (result == LINEERR.LE_STRUCTURETOOSMALL ||
+                     (result == LINEERR.LE_OK && deviceCapabilities.neededSize > deviceCapabilities.totalSize));
 
             return result;
         }

@@ -66,11 +66,13 @@ namespace Alvonix.Telephony
         }
 
         /// <summary>
-        /// Releases the handle that keeps the callback delegate reachable. The IsAllocated check
+        /// Shuts TAPI down, which closes the open lines, then releases the handle that keeps the
+        /// callback delegate reachable. A repeated shutdown only fails, and the IsAllocated check
         /// makes repeated calls harmless.
         /// </summary>
         public void Stop()
         {
+            Shutdown(_hLineApp);
             if (_callbackHandle.IsAllocated)
                 _callbackHandle.Free();
         }

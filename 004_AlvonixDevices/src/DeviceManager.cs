@@ -166,8 +166,8 @@ public class DeviceManager
         }
 
         // Each write runs on the thread pool and is not awaited, so this task completes before the
-        // writes do.
-        ConnectedDevices.ForEach(d => Task.Run(() => d.SendBuffer(buffer)));
+        // writes do. The copy keeps a device plugged meanwhile from breaking the loop.
+        ConnectedDevices.ToList().ForEach(d => Task.Run(() => d.SendBuffer(buffer)));
     }
 
     /// <summary>
@@ -180,8 +180,14 @@ public class DeviceManager
         // once, so the next scan does not wrap it again.
         Task.Run(async () =>
         {
-            await device.SendBuffer(new ColorHidCommand(Colors.Black).Create());
-            device.Close();
+            try
+            {
+                await device.SendBuffer(new ColorHidCommand(Colors.Black).Create());
+            }
+            finally
+            {
+                device.Close();
+            }
         });
         _ignoredDevices.Add(device.HidDevice.DevicePath);
         ConnectedDevices.Remove(device);
@@ -203,8 +209,9 @@ public class DeviceManager
         try
         {
             var offBuffer = new ColorHidCommand(Colors.Black).Create();
-            // Every light is switched off so only the identified device shows light.
-            foreach (var d in ConnectedDevices)
+            // Every light is switched off so only the identified device shows light. The copy keeps
+            // a device plugged or unplugged during the writes from breaking the loop.
+            foreach (var d in ConnectedDevices.ToList())
             {
                 await d.SendBuffer(offBuffer);
             }

@@ -1,11 +1,12 @@
 /*
  * Stand-in for Windows TAPI (tapi32.dll), built where the build is not on Windows.
- * It serves the four entry points Alvonix.Telephony calls. Its lines come from TAPI_STUB_LINES
+ * It serves the five entry points Alvonix.Telephony calls. Its lines come from TAPI_STUB_LINES
  * (names separated by ';'); its calls come from the file or FIFO named by TAPI_STUB_EVENTS, one
  * command a line, delivered through the registered line callback:
  *   newcall <call>          -> LINE_APPNEWCALL (23), call handle in param2
  *   state <call> <state>    -> LINE_CALLSTATE (2), call handle as id, state in param1
- * A state is a LINECALLSTATE value in hex or its name (OFFERING, CONNECTED, IDLE, ...).
+ * until lineShutdown ends the session. A state is a LINECALLSTATE value in hex or its name
+ * (OFFERING, CONNECTED, IDLE, ...).
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -18,12 +19,14 @@
 #define LINEERR_BADDEVICEID 0x80000002u
 #define LINEERR_INCOMPATIBLEAPIVERSION 0x8000000Cu
 #define LINEERR_INVALAPPHANDLE 0x80000014u
+#define LINEERR_INVALPARAM 0x80000032u
 #define LINEERR_INVALPOINTER 0x80000035u
 #define LINEERR_STRUCTURETOOSMALL 0x8000004Du
 #define LINE_CALLSTATE 2u
 #define LINE_APPNEWCALL 23u
 #define LINEMEDIAMODE_INTERACTIVEVOICE 0x4u
 #define STRINGFORMAT_UNICODE 0x3u
+#define LINEINITIALIZEEXOPTION_USEHIDDENWINDOW 0x1u
 #define LINECALLPRIVILEGE_OWNER 0x4u
 #define HIGHEST_VERSION 0x00020002u
 #define MAX_LINES 32
@@ -44,7 +47,13 @@ typedef struct {
     uint32_t availableTracking;
 } LINEDEVCAPS;
 
+/* The head of LINEINITIALIZEEXPARAMS, up to the chosen notification mechanism. */
 typedef struct {
+    uint32_t totalSize, neededSize, usedSize, options;
+} LINEINITIALIZEEXPARAMS;
+
+typedef struct {
+    volatile int shutdown;
     LineCallback callback;
     int lineCount;
     char *lines[MAX_LINES];
@@ -71,6 +80,8 @@ static void HandleCommand(App *app, char *line)
 {
     char command[32], call[32], state[32];
     int fields = sscanf(line, "%31s %31s %31s", command, call, state);
+    if (app->shutdown)
+        return;
     if (fields >= 2 && strcmp(command, "newcall") == 0)
         app->callback(0x100, LINE_APPNEWCALL, 0, 0, (intptr_t)strtoul(call, NULL, 0), LINECALLPRIVILEGE_OWNER);
     else if (fields == 3 && strcmp(command, "state") == 0)
@@ -82,12 +93,12 @@ static void *ReadEvents(void *arg)
 {
     App *app = arg;
     FILE *file;
-    while ((file = fopen(app->eventsPath, "r")) == NULL)
+    while ((file = fopen(app->eventsPath, "r")) == NULL && !app->shutdown)
         usleep(100000);
 
     char *line = NULL;
     size_t capacity = 0;
-    for (;;) {
+    while (file != NULL && !app->shutdown) {
         if (getline(&line, &capacity, file) == -1) {
             clearerr(file);
             usleep(50000);
@@ -95,15 +106,22 @@ static void *ReadEvents(void *arg)
         }
         HandleCommand(app, line);
     }
+    if (file != NULL)
+        fclose(file);
+    free(line);
     return NULL;
 }
 
 uint32_t lineInitializeExW(intptr_t *lineApp, intptr_t instance, LineCallback callback,
-                           const uint16_t *appName, int32_t *numDevs, uint32_t *apiVersion, void *params)
+                           const uint16_t *appName, int32_t *numDevs, uint32_t *apiVersion,
+                           LINEINITIALIZEEXPARAMS *params)
 {
-    (void)instance; (void)appName; (void)apiVersion; (void)params;
-    if (lineApp == NULL || numDevs == NULL || callback == NULL)
+    (void)instance; (void)appName; (void)apiVersion;
+    if (lineApp == NULL || numDevs == NULL || callback == NULL || params == NULL)
         return LINEERR_INVALPOINTER;
+    /* Only the hidden-window mechanism calls back; the event and completion-port ones are not served. */
+    if (params->options != LINEINITIALIZEEXOPTION_USEHIDDENWINDOW)
+        return LINEERR_INVALPARAM;
 
     App *app = calloc(1, sizeof *app);
     app->callback = callback;
@@ -124,6 +142,16 @@ uint32_t lineInitializeExW(intptr_t *lineApp, intptr_t instance, LineCallback ca
 
     *lineApp = (intptr_t)app;
     *numDevs = app->lineCount;
+    return 0;
+}
+
+/* Ends the session: its lines close and the events thread delivers nothing more. */
+uint32_t lineShutdown(intptr_t lineApp)
+{
+    App *app = (App *)lineApp;
+    if (app == NULL || app->shutdown)
+        return LINEERR_INVALAPPHANDLE;
+    app->shutdown = 1;
     return 0;
 }
 
@@ -158,7 +186,7 @@ uint32_t lineGetDevCapsW(intptr_t lineApp, uint32_t deviceId, uint32_t apiVersio
     uint32_t nameSize = (uint32_t)(strlen(name) + 1) * 2;
     uint32_t needed = sizeof(LINEDEVCAPS) + nameSize;
     uint32_t total = caps->totalSize;
-    if (total < needed) {
+    if (total < sizeof(LINEDEVCAPS)) {
         caps->neededSize = needed;
         return LINEERR_STRUCTURETOOSMALL;
     }
@@ -166,13 +194,19 @@ uint32_t lineGetDevCapsW(intptr_t lineApp, uint32_t deviceId, uint32_t apiVersio
     memset(caps, 0, sizeof(LINEDEVCAPS));
     caps->totalSize = total;
     caps->neededSize = needed;
-    caps->usedSize = needed;
+    caps->usedSize = sizeof(LINEDEVCAPS);
     caps->permanentLineID = deviceId;
-    caps->lineNameOffset = sizeof(LINEDEVCAPS);
-    caps->lineNameSize = nameSize;
     caps->stringFormat = STRINGFORMAT_UNICODE;
     caps->numAddresses = 1;
     caps->mediaModes = LINEMEDIAMODE_INTERACTIVEVOICE;
+    /* As TAPI does, a buffer that holds the fixed part but not the name succeeds without the name;
+       neededSize tells the caller how large to ask again. */
+    if (total < needed)
+        return 0;
+
+    caps->usedSize = needed;
+    caps->lineNameOffset = sizeof(LINEDEVCAPS);
+    caps->lineNameSize = nameSize;
     uint8_t *text = (uint8_t *)caps + sizeof(LINEDEVCAPS);
     for (uint32_t i = 0; i < nameSize / 2; i++) { /* Latin-1 names widen byte by byte */
         text[2 * i] = (uint8_t)name[i];

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Alvonix.Devices;
 
 namespace LanvaRen.Tests;
@@ -84,6 +85,19 @@ public class DeviceManagerTests : IDisposable
     }
 
     [Fact]
+    public void DisconnectClosesTheDeviceEvenWhenTheOffWriteFails()
+    {
+        _hid.Plug("flag");
+        var manager = new DeviceManager();
+        var device = manager.ConnectedDevices[0];
+        Directory.CreateDirectory(_hid.OutPath("flag"));
+
+        manager.DisconnectDevice(device);
+
+        Wait.Until(() => Record.ExceptionAsync(() => device.SendBuffer(RedCommand)).Result is ObjectDisposedException);
+    }
+
+    [Fact]
     public async Task IdentifySwitchesAllOffBlinksTheChosenOneAndDropsOtherSends()
     {
         _hid.Plug("flag");
@@ -103,4 +117,28 @@ public class DeviceManagerTests : IDisposable
         await manager.SendToAll(RedCommand);
         Wait.Until(() => _hid.Reports("flag").Length == 3);
     }
+
+    [Fact]
+    public async Task IdentifyGoesOnWhenADeviceIsPluggedDuringItsWrites()
+    {
+        _hid.Plug("flag");
+        _hid.Plug("orb", "ALVONIX ORB");
+        var manager = new DeviceManager();
+        var orb = manager.ConnectedDevices.Single(d => d.Type == AlvonixHidDeviceType.Orb);
+        // A FIFO holds the flag's write until it is read, so the dongle is plugged mid-loop.
+        Assert.Equal(0, MakeFifo(_hid.OutPath("flag"), 0x1B6));
+
+        var identify = manager.IdentifyDevice(orb);
+        _hid.Plug("dongle", "ALVONIX BT");
+        Wait.Until(() => manager.ConnectedDevices.Count == 3);
+        var flagReports = Task.Run(() => File.ReadAllLines(_hid.OutPath("flag")));
+
+        Assert.True(flagReports.Wait(TimeSpan.FromSeconds(6)));
+        Assert.Equal([Off], flagReports.Result);
+        await identify;
+        Assert.Equal([Off, WhiteBlink], _hid.Reports("orb"));
+    }
+
+    [DllImport("libc", EntryPoint = "mkfifo")]
+    private static extern int MakeFifo(string path, int mode);
 }

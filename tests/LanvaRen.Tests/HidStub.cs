@@ -34,10 +34,13 @@ public sealed class HidStub : IDisposable
         DeviceList.Local.Changed -= handler;
     }
 
+    /// <summary>The file the device's reports are appended to.</summary>
+    public string OutPath(string name) => Path.Join(_dir, name + ".out");
+
     /// <summary>The reports written to the device, one hex string each.</summary>
     public string[] Reports(string name)
     {
-        var path = Path.Join(_dir, name + ".out");
+        var path = OutPath(name);
         return File.Exists(path) ? File.ReadAllLines(path) : [];
     }
 

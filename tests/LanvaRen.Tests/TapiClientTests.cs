@@ -22,6 +22,22 @@ public class TapiClientTests
         client.Stop();
     }
 
+    [Fact]
+    public void StopEndsTheSession()
+    {
+        using var stub = new TapiStub("Desk");
+        var client = new TapiClient();
+        var changes = 0;
+        client.StateChanged += (_, _) => changes++;
+        Assert.True(client.Start());
+
+        client.Stop();
+        stub.Send("newcall 1", "state 1 OFFERING");
+
+        Thread.Sleep(500);
+        Assert.Equal(0, changes);
+    }
+
     [Theory]
     [InlineData("newcall 1|state 1 OFFERING", "Incoming")]
     [InlineData("newcall 2|state 2 RINGBACK", "Ringing")]

@@ -30,6 +30,9 @@ public class DeviceController
     private readonly Timer _genericEffectTimer;
     private TapiState _currentState;
     private CancellationTokenSource _timerCts = new();
+    // The timer callbacks read this copy, so they never ask a disposed source for its token.
+    private CancellationToken _timerToken;
+    private readonly Lock _processLock = new();
     private readonly Subject<Unit> _processRequestSubject = new();
 
     public List<StateSignal> Signals { get; } = [];
@@ -133,6 +136,8 @@ public class DeviceController
     /// </summary>
     private void ProcessState(TapiState tapiState)
     {
+        // State changes and throttled reprocessing call this from different threads.
+        using var processScope = _processLock.EnterScope();
         var stateSignal = TapiStateToSignal(tapiState);
 
         _longSpecialTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
@@ -145,6 +150,7 @@ public class DeviceController
         _timerCts.Cancel();
         _timerCts.Dispose();
         _timerCts = new CancellationTokenSource();
+        _timerToken = _timerCts.Token;
 
         if (stateSignal.SignalBehaviourMode == SignalBehaviourMode.Solid)
         {
@@ -287,14 +293,14 @@ public class DeviceController
         var colorHsv = stateSignal.Color.ToHsv();
         var fadeColor = HsvColor.FromHsv(colorHsv.H, colorHsv.S, colorHsv.V * 0.4).ToRgb();
         RepeatedFade(stateSignal.Color, fadeColor,
-            TimeSpan.FromSeconds(0.8), TimeSpan.FromSeconds(0.2), _timerCts.Token);
+            TimeSpan.FromSeconds(0.8), TimeSpan.FromSeconds(0.2), _timerToken);
     }
 
     private void ShortSpecialTimerElapsedTick()
     {
         var stateSignal = TapiStateToSignal(_currentState);
         RepeatedFade(stateSignal.Color, Colors.Black,
-            TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.2), _timerCts.Token);
+            TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.2), _timerToken);
     }
 
     private void BlipSpecialTimerElapsedTick()
@@ -303,7 +309,7 @@ public class DeviceController
         var idleSignal = TapiStateToSignal(TapiState.Idle);
         // Blips between the idle colour and this state's colour.
         RepeatedFade(idleSignal.Color, stateSignal.Color,
-            TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.2), _timerCts.Token);
+            TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.2), _timerToken);
     }
 
     private void GenericEffectTimerElapsedTick()
@@ -318,7 +324,7 @@ public class DeviceController
         else if (stateSignal.SignalBehaviourMode == SignalBehaviourMode.Fading)
         {
             RepeatedFade(stateSignal.Color, Colors.Black,
-                TimeSpan.FromSeconds(1.3), TimeSpan.FromSeconds(0.2), _timerCts.Token);
+                TimeSpan.FromSeconds(1.3), TimeSpan.FromSeconds(0.2), _timerToken);
         }
     }
 
