@@ -133,8 +133,7 @@ public class DeviceManagerTests : IDisposable
         Wait.Until(() => manager.ConnectedDevices.Count == 3);
         var flagReports = Task.Run(() => File.ReadAllLines(_hid.OutPath("flag")));
 
-        Assert.True(flagReports.Wait(TimeSpan.FromSeconds(6)));
-        Assert.Equal([Off], flagReports.Result);
+        Assert.Equal([Off], await flagReports.WaitAsync(TimeSpan.FromSeconds(6)));
         await identify;
         Assert.Equal([Off, WhiteBlink], _hid.Reports("orb"));
     }
