@@ -73,7 +73,7 @@ namespace Alvonix.Telephony
             LE_NODEVICE = 0x80000042,
             LE_INCOMPATIBLEEXTVERSION = 0x8000000D,
             LE_STRUCTURETOOSMALL = 0x8000004D,
-            LE_LINEERR_ALLOCATED = 0x80000001,
+            LE_ALLOCATED = 0x80000001,
             LE_LINEMAPPERFAILED = 0x80000040,
             LE_INVALMEDIAMODE = 0x8000002F,
             LE_INVALPRIVSELECT = 0x80000036,
@@ -217,7 +217,7 @@ namespace Alvonix.Telephony
             public uint monitorToneMaxNumFreq;
             public uint monitorToneMaxNumEntries;
             public uint monitorDigitModes;
-            public uint gatherDigitsMuintimeout;
+            public uint gatherDigitsMinTimeout;
             public uint gatherDigitsMaxTimeout;
             public uint medCtlDigitMaxListSize;
             public uint medCtlMediaMaxListSize;
@@ -342,7 +342,7 @@ namespace Alvonix.Telephony
             uint message,
             IntPtr callbackInstance,
             // These parameters indicate context and may mean different things for each message
-            IntPtr parma1,
+            IntPtr param1,
             IntPtr param2,
             IntPtr param3);
 
@@ -521,7 +521,6 @@ namespace Alvonix.Telephony
             uint negotiatedVersion,
             uint mediaModes)
         {
-            LINECALLPARAMS lineCallParams = new LINECALLPARAMS();
             uint result = LineOpen(
                 hLineApp,
                 deviceId,
@@ -533,7 +532,7 @@ namespace Alvonix.Telephony
                     LINECALLPRIVILEGE.LCP_OWNER
                     | LINECALLPRIVILEGE.LCP_MONITOR), // We want owner access for all calls
                 mediaModes,
-                out lineCallParams);
+                out LINECALLPARAMS _);
 
             return (LINEERR)result;
         }

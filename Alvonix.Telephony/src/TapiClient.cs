@@ -46,8 +46,7 @@ namespace Alvonix.Telephony
         /// </summary>
         public bool Start()
         {
-            LINEERR result;
-            result = Initialize(out _hLineApp, _callback.NativeCallback, out var deviceNumber);
+            var result = Initialize(out _hLineApp, _callback.NativeCallback, out var deviceNumber);
 
             if (result != LINEERR.LE_OK)
             {
@@ -180,7 +179,7 @@ namespace Alvonix.Telephony
                         var callId = e.Id;
                         var callState = (LINECALLSTATE)e.Param1;
 
-                        Log.Debug("    Call State Changed 0x{CallId:X8}  {CallSate}", callId, callState);
+                        Log.Debug("    Call State Changed 0x{CallId:X8}  {CallState}", callId, callState);
                         HandleCallStateChange(callId, callState);
 
                         break;
