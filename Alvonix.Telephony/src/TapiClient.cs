@@ -50,7 +50,7 @@ namespace Alvonix.Telephony
 
             if (result != LINEERR.LE_OK)
             {
-                Log.Error("Failed to initialize TAPI: {@ERR} (0x{ERRCODE:X8})", result, result);
+                Log.Error("Failed to initialize TAPI: {@ERR} (0x{ERRCODE:X8})", result, (uint)result);
                 return false;
             }
 
