@@ -33,9 +33,9 @@ public class FadeHidCommand : IHidCommand
     /// <returns>A <see cref="FadeHidCommand"/> which fades to the target color over the given timespan.</returns>
     public static FadeHidCommand FromTimeSpan(Color targetColor, Color currentColor, TimeSpan timeSpan)
     {
-        var redDifference = Math.Abs((int)currentColor.R - (int)targetColor.R);
-        var greenDifference = Math.Abs((int)currentColor.G - (int)targetColor.G);
-        var blueDifference = Math.Abs((int)currentColor.B - (int)targetColor.B);
+        var redDifference = Math.Abs(currentColor.R - targetColor.R);
+        var greenDifference = Math.Abs(currentColor.G - targetColor.G);
+        var blueDifference = Math.Abs(currentColor.B - targetColor.B);
 
         // The largest single-channel difference decides the fade value.
         var maxChange = Math.Max(redDifference, Math.Max(greenDifference, blueDifference));
