@@ -10,19 +10,13 @@ public class InvertedBoolConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        bool boolValue;
-
         if (value is bool b)
         {
-            boolValue = b;
-        }
-        else
-        {
-            // Null or a non-bool value throws rather than falling back.
-            throw new ArgumentOutOfRangeException();
+            return !b;
         }
 
-        return !boolValue;
+        // Null or a non-bool value throws rather than falling back.
+        throw new ArgumentOutOfRangeException();
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

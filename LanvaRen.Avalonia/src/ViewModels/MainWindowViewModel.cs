@@ -103,12 +103,12 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private bool SetPageFromTag(string tag)
     {
-        var next = tag switch
+        object? next = tag switch
         {
             "settings" => _settingsPage,
-            "monitored-lines" => (object)_monitoredLinesPage,
-            "status-signals" => (object)_statusSignalsPage,
-            "devices" => (object)_devicesPageViewModel,
+            "monitored-lines" => _monitoredLinesPage,
+            "status-signals" => _statusSignalsPage,
+            "devices" => _devicesPageViewModel,
             _ => null
         };
 

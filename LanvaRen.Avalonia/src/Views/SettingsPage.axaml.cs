@@ -6,7 +6,7 @@ public partial class SettingsPage : UserControl
 {
     public SettingsPage()
     {
-        // Loads the XAML, whose checkbox bindings expect a SettingsVM DataContext.
+        // Loads the XAML, whose checkbox bindings expect a SettingsPageViewModel DataContext.
         InitializeComponent();
     }
 }
