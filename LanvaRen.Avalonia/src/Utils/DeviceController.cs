@@ -126,7 +126,7 @@ public class DeviceController
 
     private void RequestProcessing()
     {
-        Log.Debug("Requesting save");
+        Log.Debug("Requesting processing");
         _processRequestSubject.OnNext(Unit.Default);
     }
 
@@ -259,13 +259,13 @@ public class DeviceController
         _applicationConfig.RequestSave();
 
         // Reports the change as an event and as a settings property.
-        AnalyticsEvents.Send(_analyticsClient, "/status-signals", "status-signals-behaviour-changed", new StatusSignalChangedDto
+        _analyticsClient.Send(AnalyticsEvents.StatusSignalsRoute, AnalyticsEvents.StatusSignalsBehaviourChanged, new StatusSignalChangedDto
         {
             BehaviourKey = signalBehaviourMode.Value,
             SignalKey = stateSignal.State.ToString()
         });
         
-        AnalyticsEvents.SendProperty(_analyticsClient, "/status-signals", SettingsPropertiesDto.FromStatusSignalBehaviour(stateSignal));
+        _analyticsClient.SendProperty(AnalyticsEvents.StatusSignalsRoute, SettingsPropertiesDto.FromStatusSignalBehaviour(stateSignal));
         
         // update LEDs if required
         RequestProcessing();
@@ -278,7 +278,7 @@ public class DeviceController
     {
         var signal = TapiStateToSignal(tapiState);
 
-        AnalyticsEvents.Send(_analyticsClient, "/monitored-lines", "tapi-color-changed", new TapiColorChangedDto
+        _analyticsClient.Send(AnalyticsEvents.MonitoredLinesRoute, AnalyticsEvents.TapiColorChanged, new TapiColorChangedDto
         {
             TapiState = tapiState.ToString(),
             Color = AnalyticsColor.ToHex(signal.Color),

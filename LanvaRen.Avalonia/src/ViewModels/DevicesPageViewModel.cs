@@ -49,9 +49,8 @@ public partial class DevicesPageViewModel : ViewModelBase
     private void RemoveDevice(AlvonixHidDevice device)
     {
         // The event is built from the device before it is disconnected below.
-        AnalyticsEvents.Send(_analyticsClient,
-            "/devices",
-            "device-remove-clicked",
+        _analyticsClient.Send(AnalyticsEvents.DevicesRoute,
+            AnalyticsEvents.DeviceRemoveClicked,
             AnalyticsEvents.DeviceData(device)
         );
         _deviceManager.DisconnectDevice(device);
@@ -60,9 +59,8 @@ public partial class DevicesPageViewModel : ViewModelBase
     [RelayCommand]
     private void IdentifyDevice(AlvonixHidDevice device)
     {
-        AnalyticsEvents.Send(_analyticsClient,
-            "/devices",
-            "device-identify-clicked",
+        _analyticsClient.Send(AnalyticsEvents.DevicesRoute,
+            AnalyticsEvents.DeviceIdentifyClicked,
             AnalyticsEvents.DeviceData(device)
         );
         // Identification runs on the thread pool so the command returns at once; the task is not

@@ -44,14 +44,11 @@ public partial class SettingsPageViewModel : ViewModelBase
 
         // Each change sends two events: a named change event and a property snapshot with only
         // this setting filled in.
-        AnalyticsEvents.Send(
-            _analyticsClient,
-            "/settings",
-            "minimize-to-tray-changed",
+        _analyticsClient.Send(AnalyticsEvents.SettingsRoute,
+            AnalyticsEvents.MinimizeToTrayChanged,
             new SettingChangedDto { Enabled = value });
 
-        AnalyticsEvents.SendProperty(_analyticsClient,
-            "/settings",
+        _analyticsClient.SendProperty(AnalyticsEvents.SettingsRoute,
             new SettingsPropertiesDto
             {
                 MinimizeToTray = value
@@ -64,14 +61,11 @@ public partial class SettingsPageViewModel : ViewModelBase
         _appConfig.ConfigDocument.CloseToTray = value;
         _appConfig.RequestSave();
         
-        AnalyticsEvents.Send(
-            _analyticsClient,
-            "/settings",
-            "close-to-tray-changed",
+        _analyticsClient.Send(AnalyticsEvents.SettingsRoute,
+            AnalyticsEvents.CloseToTrayChanged,
             new SettingChangedDto(){ Enabled = value});
 
-        AnalyticsEvents.SendProperty(_analyticsClient,
-            "/settings",
+        _analyticsClient.SendProperty(AnalyticsEvents.SettingsRoute,
             new SettingsPropertiesDto
             {
                 CloseToTray = value
@@ -88,14 +82,11 @@ public partial class SettingsPageViewModel : ViewModelBase
             if (!newValue)
                 File.Delete(Path.Combine(StartupDirectory, ShortcutName));
 
-            AnalyticsEvents.Send(
-                _analyticsClient,
-                "/settings",
-                "start-with-windows-setting-changed",
+            _analyticsClient.Send(AnalyticsEvents.SettingsRoute,
+                AnalyticsEvents.StartWithWindowsSettingChanged,
                 new SettingChangedDto { Enabled = newValue });
 
-            AnalyticsEvents.SendProperty(_analyticsClient,
-                "/settings",
+            _analyticsClient.SendProperty(AnalyticsEvents.SettingsRoute,
                 new SettingsPropertiesDto
                 {
                     StartWithWindows = newValue
@@ -118,14 +109,11 @@ public partial class SettingsPageViewModel : ViewModelBase
             shortcut.Description = "Startup shortcut for LanvaRen";
             shortcut.Save(Path.Combine(StartupDirectory, ShortcutName));
 
-            AnalyticsEvents.Send(
-                _analyticsClient,
-                "/settings",
-                "start-with-windows-setting-changed",
+            _analyticsClient.Send(AnalyticsEvents.SettingsRoute,
+                AnalyticsEvents.StartWithWindowsSettingChanged,
                 new SettingChangedDto {Enabled = newValue});
 
-            AnalyticsEvents.SendProperty(_analyticsClient,
-                "/settings",
+            _analyticsClient.SendProperty(AnalyticsEvents.SettingsRoute,
                 new SettingsPropertiesDto
                 {
                     StartWithWindows = newValue
@@ -139,14 +127,11 @@ public partial class SettingsPageViewModel : ViewModelBase
         _appConfig.ConfigDocument.StartMinimized = value;
         _appConfig.RequestSave();
         
-        AnalyticsEvents.Send(
-            _analyticsClient,
-            "/settings",
-            "start-minimized-setting-changed",
+        _analyticsClient.Send(AnalyticsEvents.SettingsRoute,
+            AnalyticsEvents.StartMinimizedSettingChanged,
             new SettingChangedDto(){ Enabled = value});
 
-        AnalyticsEvents.SendProperty(_analyticsClient,
-            "/settings",
+        _analyticsClient.SendProperty(AnalyticsEvents.SettingsRoute,
             new SettingsPropertiesDto
             {
                 StartMinimized = value

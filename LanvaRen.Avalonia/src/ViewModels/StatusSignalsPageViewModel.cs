@@ -43,13 +43,13 @@ public class StatusSignalsPageViewModel : ViewModelBase
     /// </summary>
     public void TrackColorPickerClosed(StateSignal stateSignal)
     {
-        _analyticsClient?.Send("/status-signals",
-            "status-signals-color-changed",
+        _analyticsClient?.Send(AnalyticsEvents.StatusSignalsRoute,
+            AnalyticsEvents.StatusSignalsColorChanged,
             new StatusSignalChangedDto{
                 Color = AnalyticsColor.ToHex(stateSignal.Color),
                 StatusSignal = stateSignal.State.ToString(),
             });
-        _analyticsClient?.SendProperty("/status-signals",
+        _analyticsClient?.SendProperty(AnalyticsEvents.StatusSignalsRoute,
             SettingsPropertiesDto.FromStatusSignalColor(stateSignal)
         );
     }
